@@ -11,7 +11,7 @@ namespace MetaFOAM
     /// <summary>
     /// Core class for OutdoorPlus cases in OpenFOAM, handling air, vegetation, and building regions.
     /// </summary>
-    public class OutdoorPlusCaseCore : Case
+    public class OutdoorPlusCaseCore : Case, IRunnableCase
     {
         /// <summary>
         /// Total mesh combining vegetation and building meshes for the domain.
@@ -1200,6 +1200,66 @@ namespace MetaFOAM
             }
 
             return s;
+        }
+
+        private readonly OpenFoamInstallProfile _profile = new OpenFoamInstallProfile();
+
+        public string RunMeshing(IOpenFoamEngine engine, bool parallel, bool headless = false, int timeoutMinutes = 120)
+        {
+            // The terrain extraction runs after its step, so only headless runs include it.
+            return RunSteps(engine, GetMeshingSteps(parallel, includeTerrainExtraction: headless), headless, timeoutMinutes);
+        }
+
+        public string RunSimulation(IOpenFoamEngine engine, bool parallel, int directionIndex = -1,
+            bool headless = false, int timeoutMinutes = 240)
+        {
+            return RunSteps(engine, GetSimulationSteps(parallel), headless, timeoutMinutes);
+        }
+
+        public string RunCheckMesh(IOpenFoamEngine engine, string? regionName = null, int timeoutMinutes = 10)
+        {
+            EngineRunContext ctx = new EngineRunContext(CaseDir, _profile);
+            List<string> commands = new List<string>(engine.GetEnvPreamble(ctx))
+            {
+                string.IsNullOrEmpty(regionName) ? "checkMesh" : "checkMesh -region " + regionName
+            };
+            return engine.RunHeadless(ctx, commands, timeoutMinutes);
+        }
+
+        public bool IsEngineAvailable(IOpenFoamEngine engine, out string reason)
+        {
+            return engine.IsAvailable(_profile, out reason);
+        }
+
+        /// <summary>
+        /// Headless: each step on its own, outputs joined, the generated surface finalized after its step.
+        /// Interactive: all steps in one terminal.
+        /// </summary>
+        private string RunSteps(IOpenFoamEngine engine, IReadOnlyList<OpenFoamStep> steps, bool headless, int timeoutMinutes)
+        {
+            EngineRunContext ctx = new EngineRunContext(CaseDir, _profile);
+            if (!headless)
+            {
+                List<string> all = new List<string>(engine.GetEnvPreamble(ctx));
+                foreach (OpenFoamStep step in steps)
+                {
+                    all.AddRange(step.Commands);
+                }
+                return engine.RunInteractive(ctx, all);
+            }
+
+            StringBuilder output = new StringBuilder();
+            foreach (OpenFoamStep step in steps)
+            {
+                List<string> commands = new List<string>(engine.GetEnvPreamble(ctx));
+                commands.AddRange(step.Commands);
+                output.AppendLine(engine.RunHeadless(ctx, commands, timeoutMinutes));
+                if (step.GeneratedTriSurface != null)
+                {
+                    FinalizeTerrainExtraction(step.GeneratedTriSurface);
+                }
+            }
+            return output.ToString();
         }
 
         public void FinalizeTerrainExtraction(string totalMeshName = "terrain.obj", string patchName = "terrain")
