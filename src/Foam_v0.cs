@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Newtonsoft.Json.Serialization;
 
 namespace MetaFOAM
@@ -18,10 +19,11 @@ namespace MetaFOAM
                 && typeName.StartsWith("MetaFOAM.", StringComparison.Ordinal);
 
             bool isAllowedCollection =
-                typeName.StartsWith("System.Collections.Generic.Dictionary`2[[System.String,", StringComparison.Ordinal)
+                (typeName.StartsWith("System.Collections.Generic.Dictionary`2[[System.String,", StringComparison.Ordinal)
                 || typeName.StartsWith("System.Collections.Generic.List`1[[System.", StringComparison.Ordinal)
                 || typeName == "System.String[]"
-                || typeName == "System.Object[]";
+                || typeName == "System.Object[]")
+                && Default.BindToType(assemblyName, typeName).GetGenericArguments().All(IsAllowedArgument);
 
             if (!isOwnType && !isAllowedCollection)
             {
@@ -31,6 +33,10 @@ namespace MetaFOAM
 
             return Default.BindToType(assemblyName, typeName);
         }
+
+        // A collection's element or value type: a primitive, string, object or one of the application's own types.
+        private static bool IsAllowedArgument(Type t)
+            => t.IsPrimitive || t == typeof(string) || t == typeof(object) || t.Assembly == typeof(MetaFoamSerializationBinder).Assembly;
 
         public void BindToName(Type serializedType, out string assemblyName, out string typeName)
         {

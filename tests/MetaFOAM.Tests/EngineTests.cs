@@ -76,7 +76,7 @@ public class EngineTests
         Assert.Equal("/case/runs/case1", ctx.ContainerCaseDir);
         Assert.Equal(new[] { "set -o pipefail", "cd /case/runs/case1", "export PATH=/opt/mpi/bin:$PATH", "source /opt/openfoam12/etc/bashrc" },
             new DockerEngine(new RecordingExecutor()).GetEnvPreamble(ctx));
-        Assert.Equal(new[] { "setlocal enableextensions", "call \"C:\\blue\\setvars_OF12.bat\"", "set PATH=C:\\blue\\msys64\\usr\\bin;%PATH%", $"cd /d \"{caseDir}\"" },
+        Assert.Equal(new[] { "chcp 65001 >nul", "setlocal enableextensions", "call \"C:\\blue\\setvars_OF12.bat\"", "set PATH=C:\\blue\\msys64\\usr\\bin;%PATH%", $"cd /d \"{caseDir}\"" },
             new BlueCfdEngine(new RecordingExecutor()).GetEnvPreamble(ctx));
 
         string script = new DockerEngine(new RecordingExecutor()).WriteRunScript(ctx, "run.sh", new[] { "echo 'hi'", "blockMesh" });

@@ -57,6 +57,10 @@ public class FileModelTests
         string printed = Print(root);
         Assert.Contains("boundary\n(\n  inlet\n  {\n    type    patch;", printed.Replace("\r", ""));
         Assert.Equal(printed, Print(Util.ParseOFDictionaryNew(printed.Split('\n'))));
+        StringBuilder all = new StringBuilder();
+        Util.PrintOFDictionaryNew(root, 0, true, ref all);
+        Assert.Contains("urbanMicroclimateFoam;\nsolver\n{\n", all.ToString().Replace("\r", ""));
+        Assert.Contains("  1\n  {\n    type    wall;", all.ToString().Replace("\r", ""));
 
         List<string> keys = new(), values = new();
         Util.ExtractKeyValuesNew(root, keys, values, "");
@@ -157,9 +161,14 @@ public class FileModelTests
         Assert.True(back.Address.EqualTo(fc.Address));
         Assert.Equal(Print(fc.Foamonary), Print(back.Foamonary));
 
-        string foreign = json.Replace("\"$type\":\"MetaFOAM.Foamist, MetaFOAM\"", "\"$type\":\"System.IO.FileInfo, System.IO.FileSystem\"");
-        Assert.NotEqual(json, foreign);
-        Exception e = Assert.ThrowsAny<Exception>(() => Util.DeSerialize(foreign));
-        Assert.Contains("is not allowed", (e.InnerException ?? e).Message);
+        // A foreign type, named alone or as a collection's element type.
+        foreach (string type in new[] { "System.IO.FileInfo, System.IO.FileSystem",
+            "System.Collections.Generic.List`1[[System.IO.FileInfo, System.Private.CoreLib]], System.Private.CoreLib" })
+        {
+            string foreign = json.Replace("\"$type\":\"MetaFOAM.Foamist, MetaFOAM\"", $"\"$type\":\"{type}\"");
+            Assert.NotEqual(json, foreign);
+            Exception e = Assert.ThrowsAny<Exception>(() => Util.DeSerialize(foreign));
+            Assert.Contains("is not allowed", (e.InnerException ?? e).Message);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using MetaFOAM;
 
 namespace MetaFOAM.Tests;
@@ -7,8 +8,12 @@ public class OutdoorPlusCaseTests
     [Fact]
     public void BuildsAndWritesACaseFromBuildingsTreesAndWind()
     {
+        // Built where the decimal separator is a comma: the case's numbers stay invariant.
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         OutdoorPlusCaseCore core = TestCases.Build(TestCases.NewTempDir());
         core.Write();
+        CultureInfo.CurrentCulture = culture;
         string dir = core.CaseDir;
 
         Assert.DoesNotContain("FAILED", core.ModLogs.ToString());

@@ -63,7 +63,7 @@ public class RunTests
     [Fact]
     public void MeshAndSimulateMeshesHeadlessThenOpensTheSimulationInATerminal()
     {
-        OutdoorPlusCaseCore core = TestCases.Build(TestCases.NewTempDir());
+        OutdoorPlusCaseCore core = TestCases.Build(Path.Combine(TestCases.NewTempDir(), "José"));
         core.Write();
         RecordingExecutor rec = new RecordingExecutor();
 
@@ -74,6 +74,8 @@ public class RunTests
         string batch = Path.Combine(core.CaseDir, "run_docker.bat");
         Assert.Equal(("wt.exe", batch), (terminal.FileName, terminal.ArgumentList.Single()));
         string text = File.ReadAllText(batch);
+        Assert.StartsWith("@echo off\r\nchcp 65001 >nul\r\n", text);
+        Assert.Contains($"-v \"{core.CaseDir}:/case\"", text);
         Assert.Contains("-c \"set -o pipefail && cd /case && ", text);
         Assert.Contains("faceAgglomerate -region vegetation", text);
         Assert.Contains("urbanMicroclimateFoam 2>&1 | tee 21_urbanMicroclimateFoam.txt\"", text);

@@ -43,10 +43,11 @@ namespace MetaFOAM
 
         public IReadOnlyList<string> GetEnvPreamble(EngineRunContext ctx)
         {
-            // Load the blueCFD-Core environment from the profile's setvars batch, prepend the
-            // profile's PATH entries and change into the case directory.
+            // Have cmd read the rest of the batch (written as UTF-8) as UTF-8, load the blueCFD-Core environment from the
+            // profile's setvars batch, prepend the profile's PATH entries and change into the case directory.
             return new[]
             {
+                "chcp 65001 >nul",
                 "setlocal enableextensions",
                 $"call \"{ctx.Profile.BlueCfdSetvarsBatch}\"",
                 $"set PATH={ctx.Profile.BlueCfdPathPrepend};%PATH%",

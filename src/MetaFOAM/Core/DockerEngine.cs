@@ -247,6 +247,7 @@ namespace MetaFOAM
                     string escapedCombinedCommand = combinedCommand.Replace("\"", "\\\"");
                     string batchContent = 
                         "@echo off\r\n" +
+                        "chcp 65001 >nul\r\n" +
                         "REM Auto-generated script for Eddy3D Docker execution\r\n" +
                         "echo Starting Docker container...\r\n" +
                         $"echo Image: {dockerImage}\r\n" +
@@ -262,7 +263,7 @@ namespace MetaFOAM
                         "echo ----------------------------------------\r\n" +
                         "echo Docker execution complete.\r\n" +
                         "pause\r\n";
-                    File.WriteAllText(batchScriptPath, batchContent, Encoding.ASCII);
+                    File.WriteAllText(batchScriptPath, batchContent, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
                     sb.AppendLine($"{DateTime.Now:HH:mm:ss} Created script: {batchScriptPath}");
 
                     try

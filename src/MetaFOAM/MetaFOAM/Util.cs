@@ -318,7 +318,7 @@ namespace MetaFOAM
                         {
                             SB.Append(' ', indentLevel * 2).AppendLine(key); // key has no values at the end of it
                         }
-                        if (printAll)
+                        else if (printAll)
                         {
                             SB.Append(' ', indentLevel * 2).AppendLine(key); // key has no values at the end of it
                         }

@@ -691,7 +691,7 @@ namespace MetaFOAM
             Foamist entryVal = new Foamist();
             foreach (Vec3 p in cor)
             {
-                entryVal.AddValue($"({p.X} {p.Y} {p.Z})");
+                entryVal.AddValue(string.Create(CultureInfo.InvariantCulture, $"({p.X} {p.Y} {p.Z})"));
             }
 
             Vec3 refcenter = Refinement.Center;
@@ -701,7 +701,7 @@ namespace MetaFOAM
             Address checkedMeshDictAdress = new Address(TopFolder.system, "snappyHexMeshDict.air", false);
             Address checkedMeshDictVegAdress = new Address(TopFolder.system, "snappyHexMeshDict.veg", false);
             Address checkedMeshDictTerrainAdress = new Address(TopFolder.system, "snappyHexMeshDict.terrain", false);
-            string locInMesh = $"({newrefcenter.X} {newrefcenter.Y} {newrefcenter.Z})";
+            string locInMesh = string.Create(CultureInfo.InvariantCulture, $"({newrefcenter.X} {newrefcenter.Y} {newrefcenter.Z})");
 
 
             entries.AddRange(new List<Entry> {
@@ -734,7 +734,7 @@ namespace MetaFOAM
             }
 
             // Set the outside points in the air topoSetDict
-            Entry modifyExt = new Entry(new Address(TopFolder.system, "air", "topoSetDict"), new EntryKey("actions", "0", "sourceInfo", "outsidePoints"), $"(({newdomcenter.X} {newdomcenter.Y} {newdomcenter.Z}))");
+            Entry modifyExt = new Entry(new Address(TopFolder.system, "air", "topoSetDict"), new EntryKey("actions", "0", "sourceInfo", "outsidePoints"), string.Create(CultureInfo.InvariantCulture, $"(({newdomcenter.X} {newdomcenter.Y} {newdomcenter.Z}))"));
             modifyExt.Modify(AirRegion);
         }
 
