@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Newtonsoft.Json;
-using Microsoft.Win32;
-using MetaFOAM;
 
 namespace MetaFOAM
 {

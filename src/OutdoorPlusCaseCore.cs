@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.IO;
-using System.Reflection.Metadata;
 
 namespace MetaFOAM
 {
