@@ -104,8 +104,8 @@ namespace MetaFOAM
                             else if (lines[0].Trim() == "#!/bin/sh")
                             {
                                 // A script. Not read in yet (not used in current applications), but we keep track of the file
-                                ScriptContainer TC = new(address, lines);
-                                FCs.Add(TC);
+                                ScriptContainer SC = new(address, lines);
+                                FCs.Add(SC);
                             }
                             else
                             {
@@ -121,8 +121,8 @@ namespace MetaFOAM
                                 if (isDic)
                                 {
                                     // A Dictionary file
-                                    DictionaryContainer FDH = new(address, lines);
-                                    FCs.Add(FDH);
+                                    DictionaryContainer DC = new(address, lines);
+                                    FCs.Add(DC);
                                 }
                             }
                         }
@@ -185,28 +185,27 @@ namespace MetaFOAM
                         throw new Exception("Dictionary started without key at line 1 of OpenFOAM file.");
                     }
                     Foamonary parentDict = contextStack.Peek();
-                    if (parentDict is Foamist FFDD)
+                    if (parentDict is Foamist parentList)
                     {
                         string previousLine = lines[i - 1].Trim();
                         // remove the number entry and add new-dict instead
                         if (previousLine == "(" || previousLine == "}")
                         {
-                            FFDD.AddFoamanary(newDict, -1);
+                            parentList.AddFoamanary(newDict, -1);
                         }
                         else
                         {
-                            int lastEntry = FFDD.Count() - 1;
-                            var dicV = FFDD.GetValue(lastEntry);
-                            FFDD.Remove(lastEntry.ToString());
-                            FFDD.AddFoamanary(dicV, newDict);
+                            int lastEntry = parentList.Count() - 1;
+                            var dictKey = parentList.GetValue(lastEntry);
+                            parentList.Remove(lastEntry.ToString());
+                            parentList.AddFoamanary(dictKey, newDict);
                         }
                         
                     }
                     else if (parentDict is Foamonary)
                     {
-                        Foamonary fDict = parentDict;
                         string previousLine = lines[i - 1].Trim();
-                        fDict.AddFoamanary(previousLine, newDict);
+                        parentDict.AddFoamanary(previousLine, newDict);
                     }
                     contextStack.Push(newDict);
                 }
@@ -225,18 +224,17 @@ namespace MetaFOAM
                     Foamist newList = new Foamist();
                     // Get the key before '(' from the previous line
                     Foamonary parentDict = contextStack.Peek();
-                    if (parentDict is Foamist FFDD)
+                    if (parentDict is Foamist parentList)
                     {
-                        string HighestKeyFound = FFDD.GetLastKey();
-                        string val = (string)FFDD.GetLastValue(); // it is guaranteed to be a string
-                        FFDD.Remove(HighestKeyFound);
-                        FFDD.AddFoamist(val, newList);
+                        string lastKey = parentList.GetLastKey();
+                        string val = (string)parentList.GetLastValue(); // it is guaranteed to be a string
+                        parentList.Remove(lastKey);
+                        parentList.AddFoamist(val, newList);
                     }
                     else if (parentDict is Foamonary)
                     {
-                        Foamonary fDict = parentDict;
                         string previousLine = lines[i - 1].Trim();
-                        fDict.AddFoamist(previousLine, newList);
+                        parentDict.AddFoamist(previousLine, newList);
                     }
                     contextStack.Push(newList);
                 }
@@ -274,10 +272,10 @@ namespace MetaFOAM
             return root;
         }
 
-        public static void PrintOFDictionaryNew(Foamonary foamection, int indentLevel, bool printAll, ref StringBuilder SB, bool inFoamist = true)
+        public static void PrintOFDictionaryNew(Foamonary foamonary, int indentLevel, bool printAll, ref StringBuilder SB, bool inFoamist = true)
         {
-            inFoamist = foamection.GetType() == typeof(Foamist);
-            foreach (var kvp in foamection.content)
+            inFoamist = foamonary.GetType() == typeof(Foamist);
+            foreach (var kvp in foamonary.content)
             {
                 if (kvp.Value == null && kvp.Key == null)
                 {
@@ -308,7 +306,7 @@ namespace MetaFOAM
                 }
                 else
                 {
-                    Foamonary Foamonary = (Foamonary)value;
+                    Foamonary nested = (Foamonary)value;
                     bool isAList = value.GetType() == typeof(Foamist);
                     
                     if (!isAList)
@@ -335,7 +333,7 @@ namespace MetaFOAM
                     {
                         SB.Append(' ', indentLevel * 2).AppendLine("("); // The list's beginning
                     }
-                    PrintOFDictionaryNew(Foamonary, indentLevel + 1, printAll, ref SB, isAList);
+                    PrintOFDictionaryNew(nested, indentLevel + 1, printAll, ref SB, isAList);
                     if (!isAList)
                     {
                         SB.Append(' ', indentLevel * 2).AppendLine("}");
@@ -521,9 +519,9 @@ namespace MetaFOAM
                 }
             }
         }
-        public static void ExtractKeyValuesNew(Foamonary foamection, List<string> keys, List<string> values, string prefix)
+        public static void ExtractKeyValuesNew(Foamonary foamonary, List<string> keys, List<string> values, string prefix)
         {
-            foreach (var kvp in foamection.content)
+            foreach (var kvp in foamonary.content)
             {
                 string fullKey = string.IsNullOrEmpty(prefix) ? kvp.Key : prefix + "." + kvp.Key;
                 if (kvp.Key == "//")
@@ -600,7 +598,7 @@ namespace MetaFOAM
             while (pos < span.Length && !char.IsWhiteSpace(span[pos]) && span[pos] != '(' && span[pos] != ')')
                 pos++;
 
-            return double.TryParse(span.Slice(start, pos - start), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val);
+            return double.TryParse(span.Slice(start, pos - start), NumberStyles.Float, CultureInfo.InvariantCulture, out val);
         }
 
         public static FileContainer? DeSerialize(string FCJsonString)
@@ -623,7 +621,7 @@ namespace MetaFOAM
 
             if (FC != null)
             {
-                var foam = DeserializeToFoamanary(FC.Foamonary!);
+                var foam = DeserializeToFoamanary(FC.Foamonary);
                 FC.Foamonary = foam;
             }
 
@@ -636,9 +634,9 @@ namespace MetaFOAM
             var result = new Dictionary<string, object>();
             foreach (var kvp in dict)
             {
-                if (kvp.Value is JObject)
+                if (kvp.Value is JObject jObject)
                 {
-                    result[kvp.Key] = DeserializeToDictionary(((JObject)kvp.Value).ToObject<Dictionary<string, object>>()!);
+                    result[kvp.Key] = DeserializeToDictionary(jObject.ToObject<Dictionary<string, object>>()!);
                 }
                 else if (kvp.Value is JArray jArray)
                 {
@@ -660,7 +658,7 @@ namespace MetaFOAM
             {
                 if (kvp.Value is Foamonary nestedMap)
                 {
-                    // Recursively process nested MetaFoamMaps
+                    // Recursively process nested Foamonaries
                     newFoamonary.content[kvp.Key] = DeserializeToFoamanary(nestedMap);
                 }
                 else if (kvp.Value is JObject jObject)
@@ -690,8 +688,8 @@ namespace MetaFOAM
             int valType = 0;
             
             if (val is string) { valType = 0; }
-            else if (val is Foamist Foamist) { valType = 2; }
-            else if (val is Foamonary Foamonary) { valType = 1; }
+            else if (val is Foamist) { valType = 2; }
+            else if (val is Foamonary) { valType = 1; }
             else
             {
                 throw new Exception($"Value of key '{key}' for modification can only by a string, a Foamist, or a Foamonary.");
@@ -704,7 +702,7 @@ namespace MetaFOAM
 
             log = string.Empty;
             string[] keys = key.Split('.');
-            Foamonary currentFoamonary = FC.Foamonary!;
+            Foamonary currentFoamonary = FC.Foamonary;
             for (int i = 0; i < keys.Length; i++)
             {
                 string k = keys[i];
@@ -772,13 +770,13 @@ namespace MetaFOAM
                 // Navigate to the next dictionary level
                 if (currentFoamonary.TryGetValue(k, out var nextLevel))
                 {
-                    if (nextLevel is Foamist Foamist)
+                    if (nextLevel is Foamist list)
                     {
-                        currentFoamonary = Foamist;
+                        currentFoamonary = list;
                     }
-                    else if (nextLevel is Foamonary Foamonary)
+                    else if (nextLevel is Foamonary dict)
                     {
-                        currentFoamonary = Foamonary;
+                        currentFoamonary = dict;
                     }
                     else
                     {
@@ -798,7 +796,7 @@ namespace MetaFOAM
         {
             log = string.Empty;
             string[] keys = key.Split('.');
-            Foamonary currentFoamonary = FC.Foamonary!;
+            Foamonary currentFoamonary = FC.Foamonary;
             for (int i = 0; i < keys.Length; i++)
             {
                 string k = keys[i];
@@ -847,7 +845,7 @@ namespace MetaFOAM
         {
             log = string.Empty;
             string[] keys = key.Split('.');
-            Foamonary currentFoamonary = FC.Foamonary!;
+            Foamonary currentFoamonary = FC.Foamonary;
             for (int i = 0; i < keys.Length; i++)
             {
                 string k = keys[i];
@@ -974,27 +972,25 @@ namespace MetaFOAM
 
         public static string GetRelativeDirectory(string totalPath, string lastPath, bool includeLast)
         {
+            int index = totalPath.Length;
+            while (index > 0)
             {
-                int index = totalPath.Length;
-                while (index > 0)
-                {
-                    int lastSlash = totalPath.LastIndexOf(Path.DirectorySeparatorChar, index - 1);
-                    int startOfSegment = lastSlash + 1;
-                    int length = index - startOfSegment;
+                int lastSlash = totalPath.LastIndexOf(Path.DirectorySeparatorChar, index - 1);
+                int startOfSegment = lastSlash + 1;
+                int length = index - startOfSegment;
 
-                    if (totalPath.Substring(startOfSegment, length) == lastPath)
+                if (totalPath.Substring(startOfSegment, length) == lastPath)
+                {
+                    if (includeLast)
                     {
-                        if (includeLast)
-                        {
-                            return totalPath[startOfSegment..];
-                        }
-                        
-                        int start = index + 1; // Move past the found segment
-                        return start < totalPath.Length ? totalPath[start..] : string.Empty;
+                        return totalPath[startOfSegment..];
                     }
-                    index = lastSlash; // Move to the previous segment
-                    if (index <= 0) break;
+                    
+                    int start = index + 1; // Move past the found segment
+                    return start < totalPath.Length ? totalPath[start..] : string.Empty;
                 }
+                index = lastSlash; // Move to the previous segment
+                if (index <= 0) break;
             }
             // If not found, return the original string
             return totalPath;
