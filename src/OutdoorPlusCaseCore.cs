@@ -55,7 +55,7 @@ namespace MetaFOAM
             this.AirRegion = airReg;
             this.VegetationRegion = vegReg;
             this.BuildingRegion = solidReg;
-            this. TerrainRegion = terrainReg;
+            this.TerrainRegion = terrainReg;
 
             ModLogs = new StringBuilder();
             
@@ -181,9 +181,9 @@ namespace MetaFOAM
                 dictionary.AddFoamanary("fieldAverage_" + region, FunctionObject("fieldAverage", "(\"libfieldFunctionObjects.so\")", region,
                     "(alphat epsilon omega gcr k nut p p_rgh T TMean TI Ts rho rs qr qs U UMean w ws)", "true", null));
 
-                string region_minmax_fileds = MinMaxFields(region);
-                dictionary.AddFoamanary("fieldMin_" + region, VolFieldMinMax(region, "min", region_minmax_fileds));
-                dictionary.AddFoamanary("fieldMax_" + region, VolFieldMinMax(region, "max", region_minmax_fileds));
+                string minMaxFields = MinMaxFields(region);
+                dictionary.AddFoamanary("fieldMin_" + region, VolFieldMinMax(region, "min", minMaxFields));
+                dictionary.AddFoamanary("fieldMax_" + region, VolFieldMinMax(region, "max", minMaxFields));
             }
             return dictionary;
         }
@@ -467,7 +467,7 @@ namespace MetaFOAM
         /// </summary>
         public void AssignTemperatureAndHumidity()
         {
-            if (!TryGetFileContainer(new Address(TopFolder.Zero, "air", "Tambient"), out FileContainer fileT, out int _id, false))
+            if (!TryGetFileContainer(new Address(TopFolder.Zero, "air", "Tambient"), out FileContainer fileT, out _, false))
             {
                 throw new Exception("File Tambient was not found in the case");
             }
@@ -476,21 +476,21 @@ namespace MetaFOAM
             T0 = Math.Round(T0, 2, MidpointRounding.AwayFromZero);
             string T0str = T0.ToString(CultureInfo.InvariantCulture);
 
-            if (!TryGetFileContainer(new Address(TopFolder.Zero, "air", "wambient"), out FileContainer fileW, out _id, false))
+            if (!TryGetFileContainer(new Address(TopFolder.Zero, "air", "wambient"), out FileContainer fileW, out _, false))
             {
                 throw new Exception("File wambient was not found in the case");
             }
             Foamist WList = (Foamist)fileW.Foamonary.content.First().Value;
             string W0 = WList.GetValue(0).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1].Trim(')');
 
-            if (!TryGetFileContainer(new Address(TopFolder.Zero, "buildings", "T_room.dat"), out FileContainer filePts, out _id, false))
+            if (!TryGetFileContainer(new Address(TopFolder.Zero, "buildings", "T_room.dat"), out FileContainer fileTroom, out _, false))
             {
                 throw new Exception("File T_room.dat was not found in the case");
             }
-            Foamist PtsList = (Foamist)filePts.Foamonary.content.First().Value;
-            string Tr0 = PtsList.GetValue(0).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1].Trim(')');
+            Foamist TroomList = (Foamist)fileTroom.Foamonary.content.First().Value;
+            string Tr0 = TroomList.GetValue(0).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1].Trim(')');
 
-            string dummy_patch = VegetationRegion.Name;
+            string veg = VegetationRegion.Name;
 
             List<Entry> entries = new List<Entry>
             {
@@ -502,14 +502,14 @@ namespace MetaFOAM
                 new Entry(new Address(TopFolder.Zero, "air", "T"), new EntryKey("boundaryField", "right", "value"), "uniform " + T0str),
                 new Entry(new Address(TopFolder.Zero, "air", "T"), new EntryKey("boundaryField", "top", "value"), "uniform " + T0str),
                 new Entry(new Address(TopFolder.Zero, "air", "T"), new EntryKey("boundaryField", "buildings", "value"), "uniform " + T0str),
-                new Entry(new Address(TopFolder.Zero, dummy_patch, "T"), new EntryKey("internalField"), "uniform " + T0str),
-                new Entry(new Address(TopFolder.Zero, dummy_patch, "T"), new EntryKey("boundaryField", "back", "value"), "uniform " + T0str),
-                new Entry(new Address(TopFolder.Zero, dummy_patch, "T"), new EntryKey("boundaryField", "front", "value"), "uniform " + T0str),
-                new Entry(new Address(TopFolder.Zero, dummy_patch, "T"), new EntryKey("boundaryField", "left", "value"), "uniform " + T0str),
-                new Entry(new Address(TopFolder.Zero, dummy_patch, "T"), new EntryKey("boundaryField", "right", "value"), "uniform " + T0str),
-                new Entry(new Address(TopFolder.Zero, dummy_patch, "T"), new EntryKey("boundaryField", "top", "value"), "uniform " + T0str),
-                new Entry(new Address(TopFolder.Zero, dummy_patch, "T"), new EntryKey("boundaryField", "buildings", "value"), "uniform " + T0str),
-                new Entry(new Address(TopFolder.Zero, dummy_patch, "T"), new EntryKey("boundaryField", "air_to_vegetation", "value"), "uniform " + T0str),
+                new Entry(new Address(TopFolder.Zero, veg, "T"), new EntryKey("internalField"), "uniform " + T0str),
+                new Entry(new Address(TopFolder.Zero, veg, "T"), new EntryKey("boundaryField", "back", "value"), "uniform " + T0str),
+                new Entry(new Address(TopFolder.Zero, veg, "T"), new EntryKey("boundaryField", "front", "value"), "uniform " + T0str),
+                new Entry(new Address(TopFolder.Zero, veg, "T"), new EntryKey("boundaryField", "left", "value"), "uniform " + T0str),
+                new Entry(new Address(TopFolder.Zero, veg, "T"), new EntryKey("boundaryField", "right", "value"), "uniform " + T0str),
+                new Entry(new Address(TopFolder.Zero, veg, "T"), new EntryKey("boundaryField", "top", "value"), "uniform " + T0str),
+                new Entry(new Address(TopFolder.Zero, veg, "T"), new EntryKey("boundaryField", "buildings", "value"), "uniform " + T0str),
+                new Entry(new Address(TopFolder.Zero, veg, "T"), new EntryKey("boundaryField", "air_to_vegetation", "value"), "uniform " + T0str),
                 new Entry(new Address(TopFolder.Zero, "air", "w"), new EntryKey("internalField"), "uniform " + W0),
                 new Entry(new Address(TopFolder.Zero, "air", "w"), new EntryKey("boundaryField", "back", "value"), "uniform " + W0),
                 new Entry(new Address(TopFolder.Zero, "air", "w"), new EntryKey("boundaryField", "back", "inletValue"), "uniform " + W0),
@@ -556,13 +556,13 @@ namespace MetaFOAM
             totalMesh.Append(VegetationRegion.Mesh);
             totalMesh.Append(BuildingRegion.Mesh);
 
-            // Extract paramters
-            int parfine = Convert.ToInt32(domainBoxParas[0]); // cell size
+            // Extract parameters
+            int cellSize = Convert.ToInt32(domainBoxParas[0]); // cell size
             double pad = domainBoxParas[5]; //padding for the refine box
 
-            if (parfine <= 0)
+            if (cellSize <= 0)
             {
-                parfine = 15;
+                cellSize = 15;
             }
             if (pad <= 0)
             {
@@ -570,23 +570,23 @@ namespace MetaFOAM
             }
 
             // Create refinement box from vegetation and building meshes + padding in xy-axis
-            OrientedBox? refine_box = OrientedBox.FromMesh(wind, totalMesh);
-            OrientedBox refine_box_pad = refine_box.Inflated(Xpad: pad, Ypad: pad, Zpad: 0);
+            OrientedBox? refineBox = OrientedBox.FromMesh(wind, totalMesh);
+            OrientedBox paddedRefineBox = refineBox.Inflated(Xpad: pad, Ypad: pad, Zpad: 0);
 
             // Add padding in +Z
-            Vec3[] refinebox1corners = refine_box_pad.GetCorners();
+            Vec3[] refineBoxCorners = paddedRefineBox.GetCorners();
             Vec3 padHeight = new Vec3(0, 0, pad);
-            refinebox1corners[4] = refinebox1corners[4] + padHeight;
-            refinebox1corners[5] = refinebox1corners[5] + padHeight;
-            refinebox1corners[6] = refinebox1corners[6] + padHeight;
-            refinebox1corners[7] = refinebox1corners[7] + padHeight;
-            refine_box_pad = OrientedBox.FromPoints(wind, refinebox1corners);
-            Refinement = refine_box_pad;
+            refineBoxCorners[4] = refineBoxCorners[4] + padHeight;
+            refineBoxCorners[5] = refineBoxCorners[5] + padHeight;
+            refineBoxCorners[6] = refineBoxCorners[6] + padHeight;
+            refineBoxCorners[7] = refineBoxCorners[7] + padHeight;
+            paddedRefineBox = OrientedBox.FromPoints(wind, refineBoxCorners);
+            Refinement = paddedRefineBox;
 
             // Create domain box from refinement box and vegetation and building meshes
 
             // First the z dimension
-            double height = refine_box.Z.Max;
+            double height = refineBox.Z.Max;
 
             double posDomainIncreX = domainBoxParas[1];
             double negDomainIncreX = domainBoxParas[2];
@@ -612,47 +612,47 @@ namespace MetaFOAM
 
             // Shift the z to the top of the refine box plus the top extension
             Vec3[] corners = Refinement.GetCorners();
-            Vec3 Zresshift = new Vec3(0, 0, 1) * topheight;
-            corners[4] = corners[4] + Zresshift;
-            corners[5] = corners[5] + Zresshift;
-            corners[6] = corners[6] + Zresshift;
-            corners[7] = corners[7] + Zresshift;
+            Vec3 topShift = new Vec3(0, 0, 1) * topheight;
+            corners[4] = corners[4] + topShift;
+            corners[5] = corners[5] + topShift;
+            corners[6] = corners[6] + topShift;
+            corners[7] = corners[7] + topShift;
 
             // Update the x dimension
-            Vec3 huy = wind.YAxis * -posDomainIncreX;
-            corners[0] = corners[0] + huy;
-            corners[1] = corners[1] + huy;
-            corners[4] = corners[4] + huy;
-            corners[5] = corners[5] + huy;
-            Vec3 hy = wind.YAxis * negDomainIncreX;
-            corners[2] = corners[2] + hy;
-            corners[3] = corners[3] + hy;
-            corners[6] = corners[6] + hy;
-            corners[7] = corners[7] + hy;
+            Vec3 upstreamShift = wind.YAxis * -posDomainIncreX;
+            corners[0] = corners[0] + upstreamShift;
+            corners[1] = corners[1] + upstreamShift;
+            corners[4] = corners[4] + upstreamShift;
+            corners[5] = corners[5] + upstreamShift;
+            Vec3 downstreamShift = wind.YAxis * negDomainIncreX;
+            corners[2] = corners[2] + downstreamShift;
+            corners[3] = corners[3] + downstreamShift;
+            corners[6] = corners[6] + downstreamShift;
+            corners[7] = corners[7] + downstreamShift;
 
             // Update the y dimension
-            Vec3 hux = wind.XAxis * -domainIncreY;
-            corners[0] = corners[0] + hux;
-            corners[3] = corners[3] + hux;
-            corners[4] = corners[4] + hux;
-            corners[7] = corners[7] + hux;
-            Vec3 hx = wind.XAxis * domainIncreY;
-            corners[1] = corners[1] + hx;
-            corners[2] = corners[2] + hx;
-            corners[5] = corners[5] + hx;
-            corners[6] = corners[6] + hx;
+            Vec3 minusXShift = wind.XAxis * -domainIncreY;
+            corners[0] = corners[0] + minusXShift;
+            corners[3] = corners[3] + minusXShift;
+            corners[4] = corners[4] + minusXShift;
+            corners[7] = corners[7] + minusXShift;
+            Vec3 plusXShift = wind.XAxis * domainIncreY;
+            corners[1] = corners[1] + plusXShift;
+            corners[2] = corners[2] + plusXShift;
+            corners[5] = corners[5] + plusXShift;
+            corners[6] = corners[6] + plusXShift;
 
             // Create the domain box
             OrientedBox domainBox = OrientedBox.FromPoints(wind, corners);
 
             // Calculate number of cells for domain box
 
-            int xcells = Convert.ToInt32(Math.Ceiling(domainBox.X.Length / parfine));
-            double xlength = xcells * parfine;
-            int ycells = Convert.ToInt32(Math.Ceiling(domainBox.Y.Length / parfine));
-            double ylength = ycells * parfine;
-            int zcells = Convert.ToInt32(Math.Ceiling(domainBox.Z.Length / parfine));
-            double zlength = zcells * parfine;
+            int xcells = Convert.ToInt32(Math.Ceiling(domainBox.X.Length / cellSize));
+            double xlength = xcells * cellSize;
+            int ycells = Convert.ToInt32(Math.Ceiling(domainBox.Y.Length / cellSize));
+            double ylength = ycells * cellSize;
+            int zcells = Convert.ToInt32(Math.Ceiling(domainBox.Z.Length / cellSize));
+            double zlength = zcells * cellSize;
 
             // Create final domain box
             WindPlane newWind = wind.WithOrigin(domainBox.Center);
@@ -673,55 +673,55 @@ namespace MetaFOAM
 
             // Create and write refinement box STL
             List<Entry> entries = new List<Entry>();
-            Vec3 domaincenter = Domain.Center;
-            Vec3 newdomcenter = new Vec3(domaincenter.X, domaincenter.Y, Domain.Z.Max - 0.1);
-            string refinebox = "refineBox";
-            STLMesh refbox_mesh = Refinement.ToMesh();
-            AddFileContainer(new MeshContainer(new Address(TopFolder.constant, "triSurface", refinebox), refbox_mesh));
-            Vec3[] cor = Domain.GetCorners();
-            Foamist value = new Foamist();
-            value.AddValue($"{xcells}");
-            value.AddValue($"{ycells}");
-            value.AddValue($"{zcells}");
+            Vec3 domainCenter = Domain.Center;
+            Vec3 outsidePoint = new Vec3(domainCenter.X, domainCenter.Y, Domain.Z.Max - 0.1);
+            string refineBoxName = "refineBox";
+            STLMesh refineBoxMesh = Refinement.ToMesh();
+            AddFileContainer(new MeshContainer(new Address(TopFolder.constant, "triSurface", refineBoxName), refineBoxMesh));
+            Vec3[] domainCorners = Domain.GetCorners();
+            Foamist cellCounts = new Foamist();
+            cellCounts.AddValue($"{xcells}");
+            cellCounts.AddValue($"{ycells}");
+            cellCounts.AddValue($"{zcells}");
             Foamist blocks = new Foamist();
-            blocks.AddFoamanary("hex (0 1 2 3 4 5 6 7)", value);
+            blocks.AddFoamanary("hex (0 1 2 3 4 5 6 7)", cellCounts);
             blocks.AddValue("simpleGrading (1 1 1)");
 
-            Foamist entryVal = new Foamist();
-            foreach (Vec3 p in cor)
+            Foamist vertices = new Foamist();
+            foreach (Vec3 p in domainCorners)
             {
-                entryVal.AddValue(string.Create(CultureInfo.InvariantCulture, $"({p.X} {p.Y} {p.Z})"));
+                vertices.AddValue(string.Create(CultureInfo.InvariantCulture, $"({p.X} {p.Y} {p.Z})"));
             }
 
-            Vec3 refcenter = Refinement.Center;
-            Vec3 newrefcenter = new Vec3(refcenter.X, refcenter.Y, Refinement.Z.Max - 1);
+            Vec3 refineCenter = Refinement.Center;
+            Vec3 insidePoint = new Vec3(refineCenter.X, refineCenter.Y, Refinement.Z.Max - 1);
 
-            Address blockMeshDictAdress = new Address(TopFolder.system, "blockMeshDict", false);
-            Address checkedMeshDictAdress = new Address(TopFolder.system, "snappyHexMeshDict.air", false);
-            Address checkedMeshDictVegAdress = new Address(TopFolder.system, "snappyHexMeshDict.veg", false);
-            Address checkedMeshDictTerrainAdress = new Address(TopFolder.system, "snappyHexMeshDict.terrain", false);
-            string locInMesh = string.Create(CultureInfo.InvariantCulture, $"({newrefcenter.X} {newrefcenter.Y} {newrefcenter.Z})");
+            Address blockMeshDictAddress = new Address(TopFolder.system, "blockMeshDict", false);
+            Address snappyAirAddress = new Address(TopFolder.system, "snappyHexMeshDict.air", false);
+            Address snappyVegAddress = new Address(TopFolder.system, "snappyHexMeshDict.veg", false);
+            Address snappyTerrainAddress = new Address(TopFolder.system, "snappyHexMeshDict.terrain", false);
+            string locInMesh = string.Create(CultureInfo.InvariantCulture, $"({insidePoint.X} {insidePoint.Y} {insidePoint.Z})");
 
 
             entries.AddRange(new List<Entry> {
                 // Entries for blockMeshDict 
-                new Entry(blockMeshDictAdress, new EntryKey("vertices"), entryVal),
-                new Entry(blockMeshDictAdress, new EntryKey("blocks"), blocks),
+                new Entry(blockMeshDictAddress, new EntryKey("vertices"), vertices),
+                new Entry(blockMeshDictAddress, new EntryKey("blocks"), blocks),
 
                 // Entries for snappyHexMeshDict.air 
-                new Entry(checkedMeshDictAdress, new EntryKey("geometry", "refinementBox", "type"), "closedTriSurfaceMesh"),
-                new Entry(checkedMeshDictAdress, new EntryKey("geometry", "refinementBox", "file"), $"\"{refinebox}.stl\""),
-                new Entry(checkedMeshDictAdress, new EntryKey("castellatedMeshControls", "locationInMesh"), locInMesh),
+                new Entry(snappyAirAddress, new EntryKey("geometry", "refinementBox", "type"), "closedTriSurfaceMesh"),
+                new Entry(snappyAirAddress, new EntryKey("geometry", "refinementBox", "file"), $"\"{refineBoxName}.stl\""),
+                new Entry(snappyAirAddress, new EntryKey("castellatedMeshControls", "locationInMesh"), locInMesh),
 
                 // Entries for snappyHexMeshDict.veg
-                new Entry(checkedMeshDictVegAdress, new EntryKey("geometry", "refinementBox", "type"), "closedTriSurfaceMesh"),
-                new Entry(checkedMeshDictVegAdress, new EntryKey("geometry", "refinementBox", "file"), $"\"{refinebox}.stl\""),
-                new Entry(checkedMeshDictVegAdress, new EntryKey("castellatedMeshControls", "locationInMesh"), locInMesh),
+                new Entry(snappyVegAddress, new EntryKey("geometry", "refinementBox", "type"), "closedTriSurfaceMesh"),
+                new Entry(snappyVegAddress, new EntryKey("geometry", "refinementBox", "file"), $"\"{refineBoxName}.stl\""),
+                new Entry(snappyVegAddress, new EntryKey("castellatedMeshControls", "locationInMesh"), locInMesh),
 
                 // Entries for snappyHexMeshDict.terrain
-                new Entry(checkedMeshDictTerrainAdress, new EntryKey("geometry", "refinementBox", "type"), "closedTriSurfaceMesh"),
-                new Entry(checkedMeshDictTerrainAdress, new EntryKey("geometry", "refinementBox", "file"), $"\"{refinebox}.stl\""),
-                new Entry(checkedMeshDictTerrainAdress, new EntryKey("castellatedMeshControls", "locationInMesh"), locInMesh)
+                new Entry(snappyTerrainAddress, new EntryKey("geometry", "refinementBox", "type"), "closedTriSurfaceMesh"),
+                new Entry(snappyTerrainAddress, new EntryKey("geometry", "refinementBox", "file"), $"\"{refineBoxName}.stl\""),
+                new Entry(snappyTerrainAddress, new EntryKey("castellatedMeshControls", "locationInMesh"), locInMesh)
             });
 
           
@@ -733,8 +733,8 @@ namespace MetaFOAM
             }
 
             // Set the outside points in the air topoSetDict
-            Entry modifyExt = new Entry(new Address(TopFolder.system, "air", "topoSetDict"), new EntryKey("actions", "0", "sourceInfo", "outsidePoints"), string.Create(CultureInfo.InvariantCulture, $"(({newdomcenter.X} {newdomcenter.Y} {newdomcenter.Z}))"));
-            modifyExt.Modify(AirRegion);
+            Entry outsidePoints = new Entry(new Address(TopFolder.system, "air", "topoSetDict"), new EntryKey("actions", "0", "sourceInfo", "outsidePoints"), string.Create(CultureInfo.InvariantCulture, $"(({outsidePoint.X} {outsidePoint.Y} {outsidePoint.Z}))"));
+            outsidePoints.Modify(AirRegion);
         }
 
         /// <summary>
@@ -776,9 +776,9 @@ namespace MetaFOAM
             if (TryGetFileContainer(new Address(TopFolder.system, "decomposeParDict"), out FileContainer decomposeFile, out int _, false) &&
                 decomposeFile.Foamonary.TryGetValue("numberOfSubdomains", out object? value) &&
                 value is string strValue &&
-                int.TryParse(strValue, out int value2))
+                int.TryParse(strValue, out int number))
             {
-                return value2;
+                return number;
             }
 
             return 1;
@@ -786,10 +786,10 @@ namespace MetaFOAM
 
         public IReadOnlyList<OpenFoamStep> GetMeshingSteps(bool parallel, bool includeTerrainExtraction = true)
         {
-            List<OpenFoamStep> s = new();
+            List<OpenFoamStep> steps = new();
             int n = 1;
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 "01_blockMesh",
                 "01_blockMesh.txt",
@@ -799,7 +799,7 @@ namespace MetaFOAM
                 }
             ));
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 "02_surfaceFeatures",
                 "02_surfaceFeatures.txt",
@@ -809,7 +809,7 @@ namespace MetaFOAM
                 }
             ));
 
-            int k = GetNumberOfSubdomains();
+            int subdomains = GetNumberOfSubdomains();
             string veg = this.VegetationRegion.Name;
             string build = this.BuildingRegion.Name;
 
@@ -819,7 +819,7 @@ namespace MetaFOAM
                     "cp -r constant/polyMesh constant/polyMesh.bckp",
                     "cp system/snappyHexMeshDict.air system/snappyHexMeshDict",
                     "decomposePar -copyZero -force 2>&1 | tee 03_snappyHexMesh_air.txt",
-                    $"mpirun -np {k} snappyHexMesh -overwrite -parallel 2>&1 | tee -a 03_snappyHexMesh_air.txt",
+                    $"mpirun -np {subdomains} snappyHexMesh -overwrite -parallel 2>&1 | tee -a 03_snappyHexMesh_air.txt",
                     "reconstructPar -constant -latestTime -noFields 2>&1 | tee -a 03_snappyHexMesh_air.txt",
                     "rm -rf ./processor*",
                     "rm -rf constant/air/polyMesh",
@@ -834,14 +834,14 @@ namespace MetaFOAM
                     "mv constant/polyMesh constant/air/"
                 };
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 "03_snappyHexMesh_air",
                 "03_snappyHexMesh_air.txt",
                 snappyAirCommands
             ));
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 "04_changeDictionary_air",
                 "04_changeDictionary_air.txt",
@@ -853,7 +853,7 @@ namespace MetaFOAM
 
             if (includeTerrainExtraction && TerrainRegion != null)
             {
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     "04b_extractTerrainFromAir",
                     "04b_extractTerrainFromAir.txt",
@@ -875,7 +875,7 @@ namespace MetaFOAM
                     "cp -r constant/polyMesh.bckp constant/polyMesh",
                     "cp system/snappyHexMeshDict.veg system/snappyHexMeshDict",
                     "decomposePar -copyZero -force 2>&1 | tee 05_snappyHexMesh_veg.txt",
-                    $"mpirun -np {k} snappyHexMesh -overwrite -parallel 2>&1 | tee -a 05_snappyHexMesh_veg.txt",
+                    $"mpirun -np {subdomains} snappyHexMesh -overwrite -parallel 2>&1 | tee -a 05_snappyHexMesh_veg.txt",
                     "reconstructPar -constant -latestTime -noFields 2>&1 | tee -a 05_snappyHexMesh_veg.txt",
                     "rm -rf ./processor*",
                     "rm -rf constant/" + veg + "/polyMesh",
@@ -890,14 +890,14 @@ namespace MetaFOAM
                     "mv constant/polyMesh constant/" + veg + "/"
                 };
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 "05_snappyHexMesh_veg",
                 "05_snappyHexMesh_veg.txt",
                 snappyVegCommands
             ));
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 "06_createPatch_veg",
                 "06_createPatch_veg.txt",
@@ -907,7 +907,7 @@ namespace MetaFOAM
                 }
             ));
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 "07_changeDictionary_veg",
                 "07_changeDictionary_veg.txt",
@@ -920,7 +920,7 @@ namespace MetaFOAM
                 }
             ));
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 $"08a_extrudeMesh_{build}",
                 $"08a_extrudeMesh_{build}.txt",
@@ -932,7 +932,7 @@ namespace MetaFOAM
                 }
             ));
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 $"08b_extrudeMesh_{build}",
                 $"08b_extrudeMesh_{build}.txt",
@@ -944,7 +944,7 @@ namespace MetaFOAM
                 }
             ));
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 $"09_createPatch_{build}",
                 $"09_createPatch_{build}.txt",
@@ -956,7 +956,7 @@ namespace MetaFOAM
                 }
             ));
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 $"10_changeDictionary_{build}",
                 $"10_changeDictionary_{build}.txt",
@@ -966,7 +966,7 @@ namespace MetaFOAM
                 }
             ));
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 $"11_topoSet_{build}",
                 $"11_topoSet_{build}.txt",
@@ -979,7 +979,7 @@ namespace MetaFOAM
             if (TerrainRegion != null)
             {
                 string terrain = TerrainRegion.Name;
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     $"12_extrudeMesh_{terrain}_layer1",
                     $"12_extrudeMesh_{terrain}_layer1.txt",
@@ -990,7 +990,7 @@ namespace MetaFOAM
                     }
                 ));
 
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     $"13_extrudeMesh_{terrain}_layer2",
                     $"13_extrudeMesh_{terrain}_layer2.txt",
@@ -1002,7 +1002,7 @@ namespace MetaFOAM
                     }
                 ));
 
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     $"14_createPatch_{terrain}",
                     $"14_createPatch_{terrain}.txt",
@@ -1014,7 +1014,7 @@ namespace MetaFOAM
                     }
                 ));
 
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     $"15_changeDictionary_{terrain}",
                     $"15_changeDictionary_{terrain}.txt",
@@ -1024,7 +1024,7 @@ namespace MetaFOAM
                     }
                 ));
 
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     $"16_topoSet_{terrain}",
                     $"16_topoSet_{terrain}.txt",
@@ -1035,7 +1035,7 @@ namespace MetaFOAM
                 ));
             }
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 "16_topoSet_air",
                 "16_topoSet_air.txt",
@@ -1045,7 +1045,7 @@ namespace MetaFOAM
                 }
             ));
 
-            s.Add(new OpenFoamStep(
+            steps.Add(new OpenFoamStep(
                 n++,
                 "17_setFields_air",
                 "17_setFields_air.txt",
@@ -1056,21 +1056,21 @@ namespace MetaFOAM
                 }
             ));
 
-            return s;
+            return steps;
         }
 
         public IReadOnlyList<OpenFoamStep> GetSimulationSteps(
             bool parallel,
             bool includeReconstruct = false)
         {
-            List<OpenFoamStep> s = new();
+            List<OpenFoamStep> steps = new();
             int n = 1;
-            int k = GetNumberOfSubdomains();
+            int subdomains = GetNumberOfSubdomains();
             string veg = this.VegetationRegion.Name;
 
             if (parallel)
             {
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     "18_decomposePar",
                     "18_decomposePar.txt",
@@ -1080,47 +1080,47 @@ namespace MetaFOAM
                     }
                 ));
 
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     "19_faceAgglomerateLog",
                     "19_faceAgglomerateLog.txt",
                     new List<string>
                     {
-                        $"mpirun -np {k} faceAgglomerate -region {veg} -parallel 2>&1 | tee 19_faceAgglomerateLog.txt"
+                        $"mpirun -np {subdomains} faceAgglomerate -region {veg} -parallel 2>&1 | tee 19_faceAgglomerateLog.txt"
                     }
                 ));
 
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     "20_calcLAILog",
                     "20_calcLAILog.txt",
                     new List<string>
                     {
-                        $"mpirun -np {k} calcLAI -region air -parallel 2>&1 | tee 20_calcLAILog.txt"
+                        $"mpirun -np {subdomains} calcLAI -region air -parallel 2>&1 | tee 20_calcLAILog.txt"
                     }
                 ));
 
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     "21_viewFactorsGenLog",
                     "21_viewFactorsGenLog.txt",
                     new List<string>
                     {
-                        $"mpirun -np {k} viewFactorsGen -region {veg} -parallel 2>&1 | tee 21_viewFactorsGenLog.txt"
+                        $"mpirun -np {subdomains} viewFactorsGen -region {veg} -parallel 2>&1 | tee 21_viewFactorsGenLog.txt"
                     }
                 ));
 
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     "22_solarRayTracingGenLog",
                     "22_solarRayTracingGenLog.txt",
                     new List<string>
                     {
-                        $"mpirun -np {k} solarRayTracingGen -region {veg} -parallel 2>&1 | tee 22_solarRayTracingGenLog.txt"
+                        $"mpirun -np {subdomains} solarRayTracingGen -region {veg} -parallel 2>&1 | tee 22_solarRayTracingGenLog.txt"
                     }
                 ));
 
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     "23_urbanMicroClimateFoamLog",
                     "23_urbanMicroClimateFoamLog.txt",
@@ -1128,13 +1128,13 @@ namespace MetaFOAM
                     {
                         "for p in processor*; do for d in constant/*/; do mkdir -p \"$p/$d\"; for f in \"$d\"*; do if [ -f \"$f\" ]; then bn=$(basename \"$f\"); [ -e \"$p/$d$bn\" ] || cp \"$f\" \"$p/$d$bn\"; fi; done; done; done; true",
                         "for f in $(find . -path \"*polyMesh/boundary\"); do sed -i -e '/transformType/d' -e '/matchTolerance/d' \"$f\"; sed -i '/type[[:space:]].*mapped.*;/a\\        transformType   none;' \"$f\"; sed -i '/type[[:space:]].*mapped.*;/a\\        matchTolerance  0.1;' \"$f\"; done; true",
-                        $"mpirun -np {k} urbanMicroclimateFoam -parallel 2>&1 | tee 23_urbanMicroClimateFoamLog.txt"
+                        $"mpirun -np {subdomains} urbanMicroclimateFoam -parallel 2>&1 | tee 23_urbanMicroClimateFoamLog.txt"
                     }
                 ));
 
                 if (includeReconstruct)
                 {
-                    s.Add(new OpenFoamStep(
+                    steps.Add(new OpenFoamStep(
                         n++,
                         "20_reconstructParLog",
                         "20_reconstructParLog.txt",
@@ -1147,7 +1147,7 @@ namespace MetaFOAM
             }
             else
             {
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     "17_faceAgglomerateLog",
                     "17_faceAgglomerateLog.txt",
@@ -1157,7 +1157,7 @@ namespace MetaFOAM
                     }
                 ));
 
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     "18_calcLAIGenLog",
                     "18_calcLAIGenLog.txt",
@@ -1167,7 +1167,7 @@ namespace MetaFOAM
                     }
                 ));
 
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     "19_viewFactorsGenGenLog",
                     "19_viewFactorsGenGenLog.txt",
@@ -1177,7 +1177,7 @@ namespace MetaFOAM
                     }
                 ));
 
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     "20_solarRayTracingGenLog",
                     "20_solarRayTracingGenLog.txt",
@@ -1187,7 +1187,7 @@ namespace MetaFOAM
                     }
                 ));
 
-                s.Add(new OpenFoamStep(
+                steps.Add(new OpenFoamStep(
                     n++,
                     "21_urbanMicroclimateFoam",
                     "21_urbanMicroclimateFoam.txt",
@@ -1198,7 +1198,7 @@ namespace MetaFOAM
                 ));
             }
 
-            return s;
+            return steps;
         }
 
         private readonly OpenFoamInstallProfile _profile = new OpenFoamInstallProfile();
