@@ -17,7 +17,7 @@ namespace MetaFOAM
         {
             return RunMeshing(engine, parallel, headless: true, timeoutMinutes: timeoutMinutes / 2)
                 + Environment.NewLine
-                + RunSimulation(engine, parallel, directionIndex, headless: false);
+                + RunSimulation(engine, parallel, directionIndex, headless: false, timeoutMinutes: timeoutMinutes - timeoutMinutes / 2);
         }
 
         int DirectionCount => 1;
